@@ -1,0 +1,7 @@
+namespace HexagonUpdater.Models
+{
+    public class SignalRConfiguration
+    {
+        public string SignalRUrl { get; set; }
+    }
+}
