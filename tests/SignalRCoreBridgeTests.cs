@@ -29,9 +29,9 @@ namespace SignalRCore.Tests
 
             Assert.True(_bridge.IsConnected);
             Assert.True(Next(_states, 1));
+            Assert.Equal("hello", Receive("hello"));
             await HubServer.Program.SendAsync(_hub, "bob", "other");
-            await HubServer.Program.SendAsync(_hub, "alice", "hello");
-            Assert.Equal("hello", Next(_messages, 5));
+            Assert.Equal("again", Receive("again"));
         }
 
         [Fact]
@@ -42,8 +42,7 @@ namespace SignalRCore.Tests
             _hub = await StartHub(5302);
 
             await initialization.WaitAsync(TimeSpan.FromSeconds(20));
-            await HubServer.Program.SendAsync(_hub, "alice", "hello");
-            Assert.Equal("hello", Next(_messages, 5));
+            Assert.Equal("hello", Receive("hello"));
         }
 
         [Fact]
@@ -58,8 +57,7 @@ namespace SignalRCore.Tests
             _hub = await StartHub(5303);
 
             Assert.True(Next(_states, 20));
-            await HubServer.Program.SendAsync(_hub, "alice", "again");
-            Assert.Equal("again", Next(_messages, 5));
+            Assert.Equal("again", Receive("again"));
         }
 
         [Fact]
@@ -94,6 +92,22 @@ namespace SignalRCore.Tests
         private static Task<WebApplication> StartHub(int i_Port)
         {
             return HubServer.Program.StartAsync(new[] { "--urls", $"http://127.0.0.1:{i_Port}" });
+        }
+
+        // The hub files a connection just after the handshake that ends StartAsync, so the first
+        // sends may find no one.
+        private string Receive(string i_Message)
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                HubServer.Program.SendAsync(_hub, "alice", i_Message).Wait();
+                if (_messages.TryTake(out string message, TimeSpan.FromSeconds(1)))
+                {
+                    return message;
+                }
+            }
+
+            return null;
         }
 
         private static T Next<T>(BlockingCollection<T> i_Items, int i_Seconds)
