@@ -72,9 +72,12 @@ namespace SignalRCore
                     }
                 }
 
-                Logger.Info("SignalR Connected");
-                _reconnectAttempt = 0;
-                IsConnected = true;
+                if (didConnect)
+                {
+                    Logger.Info("SignalR Connected");
+                    _reconnectAttempt = 0;
+                    IsConnected = true;
+                }
             }
             catch (Exception e)
             {

@@ -68,6 +68,8 @@ namespace SignalRCore.Tests
             _cancellation.Cancel();
 
             await initialization.WaitAsync(TimeSpan.FromSeconds(5));
+            // A token that is already cancelled connects nothing either.
+            await Initialize(5304);
             Assert.False(_bridge.IsConnected);
             Assert.Empty(_states);
         }
